@@ -158,6 +158,10 @@ namespace pruebasFE
                     {                        
                         srUrl = "https://cel.sri.gob.ec/comprobantes-electronicos-ws/RecepcionComprobantesOffline";
                     }
+                    // SRI_URL, when set (such as http://127.0.0.1:8080), gives the scheme, host and port;
+                    // the path stays. An empty srUrl stays empty.
+                    string sriUrl = Environment.GetEnvironmentVariable("SRI_URL");
+                    if (srUrl != "" && !String.IsNullOrEmpty(sriUrl)) srUrl = new Uri(new Uri(sriUrl), new Uri(srUrl).AbsolutePath).ToString();
 
                     String soapenv = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ec=\"http://ec.gob.sri.ws.recepcion\">";
                     soapenv = soapenv + "<soapenv:Header/>";
@@ -240,6 +244,9 @@ namespace pruebasFE
             {
                 srUrl = "https://cel.sri.gob.ec/comprobantes-electronicos-ws/AutorizacionComprobantesOffline";
             }
+            // SRI_URL, as in recepcion
+            string sriUrl = Environment.GetEnvironmentVariable("SRI_URL");
+            if (srUrl != "" && !String.IsNullOrEmpty(sriUrl)) srUrl = new Uri(new Uri(sriUrl), new Uri(srUrl).AbsolutePath).ToString();
             String soapenv = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ec=\"http://ec.gob.sri.ws.autorizacion\">";
             soapenv = soapenv + "<soapenv:Header/>";
             soapenv = soapenv + "<soapenv:Body>";
