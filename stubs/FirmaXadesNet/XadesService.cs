@@ -67,13 +67,10 @@ namespace FirmaXadesNet
             signedXml.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
             signedXml.ComputeSignature();
 
-            // SignedInfo, SignatureValue and KeyInfo go before the Object
+            // SignedInfo, SignatureValue and KeyInfo, then the Object
             XmlElement computed = (XmlElement)document.ImportNode(signedXml.GetXml(), true);
-            signature.PrependChild(computed.LastChild);
-            signature.PrependChild(computed.LastChild);
-            signature.PrependChild(computed.LastChild);
-            signature.SetAttribute("Id", id);
-            document.DocumentElement.AppendChild(signature);
+            computed.AppendChild(signature.FirstChild);
+            document.DocumentElement.AppendChild(computed);
             return new SignatureDocument(document);
         }
 
