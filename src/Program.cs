@@ -110,7 +110,7 @@ namespace pruebasFE
             var x509Certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(P12FILE, PWD);
             SignatureDocument signatureDocument = new SignatureDocument();
 
-            FileStream fileStream = new FileStream(XMLFILE, FileMode.Open);
+            using FileStream fileStream = new FileStream(XMLFILE, FileMode.Open);
             // Signing time is the local clock at the moment of signing.
             parametros.SigningDate = DateTime.Now;
             // RSA with SHA-1 is the algorithm requested for this signature.
@@ -187,7 +187,7 @@ namespace pruebasFE
 
                     // A non-200 reply normally makes GetResponse throw a WebException. Here it
                     // lands in the catch below and the result is 0.
-                    HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                    using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         Stream SR = response.GetResponseStream();
@@ -264,7 +264,7 @@ namespace pruebasFE
             Stream newStream = request.GetRequestStream();
             newStream.Write(requestBytes, 0, requestBytes.Length);
             newStream.Close();
-            HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+            using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 using (Stream stream = response.GetResponseStream())
