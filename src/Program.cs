@@ -36,7 +36,7 @@ namespace pruebasFE
             string pwd = args[2];
 
             int rs = 0;
-            int prod = 0;
+            int autorizado = 0;
 
             //LECTURA DEL EXML
             XmlDocument document = new XmlDocument();
@@ -88,7 +88,7 @@ namespace pruebasFE
             {
                 // Errors from the authorization call are only printed. The program then ends
                 // normally.
-                prod = autorizacion(claveAcceso, archiAutoXML, srAmbiente);
+                autorizado = autorizacion(claveAcceso, archiAutoXML, srAmbiente);
             }
             catch (Exception ex)
             {
@@ -132,17 +132,17 @@ namespace pruebasFE
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             int rs = 0;
             //CARGA EL XML DESDE EL ARCHIVO CON UTF8 (****)
-            String aaa;
+            String textoXML;
             
             try
             {
                 using (StreamReader srr = new StreamReader(fileXML))
                 {
-                    aaa = srr.ReadToEnd();
+                    textoXML = srr.ReadToEnd();
                     // The file text is re-encoded as UTF-8 before Base64, so "ñ" travels as the
                     // two bytes C3 B1, which become "w7E=".
                     System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-                    Byte[] bytes = encoding.GetBytes(aaa);
+                    Byte[] bytes = encoding.GetBytes(textoXML);
                     String cod64 = Convert.ToBase64String(bytes);
                     
                     // An ambiente other than "1" or "2" leaves the URL empty, so WebRequest.Create
@@ -190,8 +190,8 @@ namespace pruebasFE
                     using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        Stream SR = response.GetResponseStream();
-                        StreamReader sr = new System.IO.StreamReader(SR);
+                        Stream stream = response.GetResponseStream();
+                        StreamReader sr = new System.IO.StreamReader(stream);
                         string responseService = sr.ReadToEnd();
                         Console.WriteLine(responseService);
                         Console.WriteLine();
