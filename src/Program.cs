@@ -108,7 +108,7 @@ namespace pruebasFE
             SignatureParameters parametros = new SignatureParameters();
             
             var x509Certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(P12FILE, PWD);
-            SignatureDocument signatureDocument = new SignatureDocument();
+            SignatureDocument signatureDocument;
 
             using FileStream fileStream = new FileStream(XMLFILE, FileMode.Open);
             // Signing time is the local clock at the moment of signing.

@@ -107,7 +107,7 @@ namespace FirmaXadesNet.Signature
     {
         readonly XmlDocument document;
 
-        public SignatureDocument(XmlDocument document = null)
+        public SignatureDocument(XmlDocument document)
         {
             this.document = document;
         }
